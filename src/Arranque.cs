@@ -4,6 +4,7 @@
  */
 using System;
 using Autodesk.AutoCAD.ApplicationServices.Core;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Autodesk.AutoCAD.Runtime;
 using ACWindows = Autodesk.Windows;
 

@@ -13,6 +13,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Autodesk.AutoCAD.ApplicationServices.Core;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Color = System.Windows.Media.Color;
 using ACWindows = Autodesk.Windows;
 
 namespace Resolutor;
@@ -146,9 +148,15 @@ static class Cinta
     {
         if (_boton == null) return;
         bool visible = Comandos.PanelVisible;
+        PintarOjo(visible);
+        _boton.ToolTip    = visible ? "Ocultar el panel de SolvaCAD" : "Mostrar el panel de SolvaCAD";
+    }
+
+    // Aparte, porque nombra tipos de WPF: un entorno sin WPF solo falla si llega aquí.
+    static void PintarOjo(bool visible)
+    {
         _boton.LargeImage = Ojo(32, !visible);
         _boton.Image      = Ojo(16, !visible);
-        _boton.ToolTip    = visible ? "Ocultar el panel de SolvaCAD" : "Mostrar el panel de SolvaCAD";
     }
 
     // El ojo: trazos redondeados de 2.4 sobre malla de 32, en rojo,

@@ -33,9 +33,9 @@ namespace Resolutor
     /// </summary>
     internal class Conexion
     {
-        private const string Url = "https://servidor.example";
+        private static readonly string Url = Environment.GetEnvironmentVariable("RESOLUTOR_SERVIDOR") ?? "https://servidor.example";
         private const string ClavePublica = "<CLAVE_PUBLICA_SUPABASE>";
-        private const string NombreApp = "CalmeVex";
+        internal const string NombreApp = "CalmeVex";
         /// <summary>
         /// One shared client for every call. When its six-minute timeout expires it throws
         /// TaskCanceledException, and Llamar reports that as a slow server rather than as a user
@@ -43,7 +43,7 @@ namespace Resolutor
         /// </summary>
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(6) };
 
-        private static readonly string Carpeta = Path.Combine(
+        internal static readonly string Carpeta = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CalmeVex");
         /// <summary>
         /// Serialized Datos lives here: Cargar reads it at startup, Guardar rewrites it after every
@@ -541,7 +541,7 @@ history.replaceState(null,'',location.pathname);
                     }
                     // The panel's image type or an image extension both go through FotoReducida,
                     // so every image is sent as JPEG.
-                    if (adj.tipo == TipoAdjunto.Imagen || Formatos.EsImagen(ext))
+                    if (adj.tipo == TipoAdjunto.Foto || Formatos.EsImagen(ext))
                     {
                         // La foto del enunciado se reduce y se comprime antes de enviarla: viaja más deprisa
                         // y el modelo lee igual de bien.
@@ -1060,7 +1060,12 @@ history.replaceState(null,'',location.pathname);
         {
             // The bytes are read first and decoded from memory, so the file stays free.
             try { return System.Drawing.Image.FromStream(new MemoryStream(File.ReadAllBytes(ruta))); }
-            catch
+            catch { return AbrirConWic(ruta); }
+        }
+
+        // Aparte, porque nombra tipos de WPF: un entorno sin WPF solo falla si llega aquí.
+        private static System.Drawing.Image AbrirConWic(string ruta)
+        {
             {
                 using (var entrada = File.OpenRead(ruta))
                 {
