@@ -174,7 +174,7 @@ internal class PanelResolutor : UserControl
     /// <summary>Abre un plano en AutoCAD para construir la solución encima.</summary>
     public static void AbrirPlantilla(string ruta) => Application.DocumentManager.Open(ruta, false);
 
-    private void Enviar()
+    internal void Enviar()
     {
         var texto = Caja.Text.Trim();
         var chips = _chips.Controls.OfType<ChipAdjunto>().ToList();
@@ -185,7 +185,7 @@ internal class PanelResolutor : UserControl
         Solicitud?.Invoke(texto, chips.Select(c => (c.Ruta, c.Tipo)).ToList());
     }
 
-    private void AnadirChip(string ruta, TipoAdjunto tipo, string? nombre = null)
+    internal void AnadirChip(string ruta, TipoAdjunto tipo, string? nombre = null)
     {
         var chip = new ChipAdjunto(ruta, tipo, nombre);
         chip.Quitar += (s, e) => chip.Dispose();
@@ -251,7 +251,7 @@ internal class PanelResolutor : UserControl
 
     // ---- Dictado ----
 
-    private async Task AlMicro()
+    internal async Task AlMicro()
     {
         if (_grabadora.Grabando) { await PararGrabacion(); return; }
         // El reconocimiento de voz de Windows es una opción de privacidad: se pregunta antes de activarla.

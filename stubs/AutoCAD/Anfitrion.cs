@@ -235,6 +235,7 @@ public static class Sesion
             Escribir("Comando: " + e);
             var nombre = e.TrimStart('_', '.', '\'').ToUpperInvariant();
             if (_ordenes.TryGetValue(nombre, out var m)) Ejecutar(nombre, m);
+            else if (nombre is "QUIT" or "EXIT") _ventana.Close();
             else Acad.Comando = _activa = nombre;
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for the CalmeVex server (launcher): Servidor.exe [puerto] [carpetaCorreo] [--vida s] [--limite5h n] [--limite-semana n].
+// Stand-in for the project's server (launcher): Servidor.exe [puerto] [carpetaCorreo] [--vida s] [--limite5h n] [--limite-semana n].
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stand-in for the CalmeVex server (mail sign-in, billing limits and the "cadsolve" function with its model),
+// Stand-in for the project's server (mail sign-in, billing limits and the "cadsolve" function with its model),
 // which can't be had here: all in memory, mails written to a folder, and the chat echoes the newest user message.
 using System;
 using System.Collections.Generic;
