@@ -41,6 +41,7 @@ internal class PanelResolutor : UserControl
     /// <summary>Nombre del fichero de la conversación en curso; null hasta que se guarda por primera vez.</summary>
     private string? _conversacion;
 
+    private static readonly Font Negrita = new(Tema.Normal, FontStyle.Bold);
     private static string CarpetaConversaciones => Path.Combine(Conexion.Carpeta, "conversaciones");
 
     public PanelResolutor()
@@ -98,7 +99,7 @@ internal class PanelResolutor : UserControl
     public void Escribir(string quien, string texto)
     {
         Chat.SelectionStart = Chat.TextLength;
-        Chat.SelectionFont = new Font(Tema.Normal, FontStyle.Bold);
+        Chat.SelectionFont = Negrita;
         Chat.SelectionColor = quien == "Tú" ? Tema.Acento : Tema.TextoSec;
         Chat.AppendText(quien + "\n");
         Chat.SelectionFont = Tema.Normal;
@@ -130,9 +131,10 @@ internal class PanelResolutor : UserControl
         _trabajando = false;
         _enviar.Cambiar(Icono.Enviar, true);
         _pensando.Visible = false;
-        // Acabado o no, el apartado en curso deja de estar en marcha.
+        // Acabado o no, el apartado en curso deja de estar en marcha; si se ha parado, ya no quedan pasos que dibujar.
         _apartado.Visible = false;
         _tituloApartado = null;
+        Refrescar();
     }
 
     public void Pensando(bool si, string? texto = null)

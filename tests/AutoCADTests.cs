@@ -59,30 +59,28 @@ public class AutoCADTests
     public void ElOjoOcultaYLasTresRespuestasDelAvisoHacenLoQueDicen()
     {
         Func<bool> visible = () => EnUI(() => Comandos.PanelVisible);
-        Sesion.Enviar("SOLVACAD_OJO ");
-        Assert.True(Sesion.EsperarLibre());
-        Assert.False(visible());
-        Sesion.Enviar("SOLVACAD_OJO ");
-        Assert.True(Sesion.EsperarLibre());
-        Assert.True(visible());
+        try
+        {
+            Orden("SOLVACAD_OJO ");
+            Assert.False(visible());
+            Orden("SOLVACAD_OJO ");
+            Assert.True(visible());
 
-        Responder("Cancelar");
-        Assert.True(visible());
-        Responder("Aceptar");
-        Assert.False(visible());
-        Sesion.Enviar("SOLVACAD ");
-        Assert.True(Sesion.EsperarLibre());
-        Responder("Aceptar y no volver a mostrar");
-        Assert.False(visible());
-        Assert.Contains("\"noAvisarAlOcultar\":true", File.ReadAllText(Path.Combine(Raiz, "config", "SolvaCAD", "ajustes.json")));
+            Responder("Cancelar");
+            Assert.True(visible());
+            Responder("Aceptar");
+            Assert.False(visible());
+            Orden("SOLVACAD ");
+            Responder("Aceptar y no volver a mostrar");
+            Assert.False(visible());
+            Assert.Contains("\"noAvisarAlOcultar\":true", File.ReadAllText(Path.Combine(Raiz, "config", "SolvaCAD", "ajustes.json")));
 
-        // Ya no pregunta.
-        Sesion.Enviar("SOLVACAD ");
-        Assert.True(Sesion.EsperarLibre());
-        EnUI(() => { Comandos.OcultarConAviso(); return 0; });
-        Assert.False(visible());
-        Sesion.Enviar("SOLVACAD ");
-        Assert.True(Sesion.EsperarLibre());
+            // Ya no pregunta.
+            Orden("SOLVACAD ");
+            EnUI(() => { Comandos.OcultarConAviso(); return 0; });
+            Assert.False(visible());
+        }
+        finally { Orden("SOLVACAD "); }
     }
 
     [Fact]
@@ -125,10 +123,19 @@ public class AutoCADTests
         Assert.Contains("Windows no detecta ningún micrófono conectado.", Desde(marca));
     }
 
+    static void Orden(string orden)
+    {
+        Sesion.Enviar(orden);
+        Assert.True(Sesion.EsperarLibre());
+    }
+
+    /// <summary>Lo que hace el botón del ojo del panel, respondiendo al aviso con el botón dado.</summary>
     static void Responder(string boton)
     {
-        PanelChat.BeginInvoke(new Action(Comandos.OcultarConAviso));
+        using var hecho = new ManualResetEventSlim();
+        PanelChat.BeginInvoke(new Action(() => { Comandos.OcultarConAviso(); hecho.Set(); }));
         Pulsar("AvisoOcultar", boton);
+        Assert.True(hecho.Wait(10000));
     }
 
     /// <summary>Espera al diálogo y pulsa su botón, como el usuario.</summary>
