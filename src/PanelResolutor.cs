@@ -161,7 +161,7 @@ internal class PanelResolutor : UserControl
     {
         var ej = Comandos.Ejecutor;
         _progreso.Visible = ej.QuedanPasos;
-        _progreso.Text = $"Dibujando: paso {ej.Indice + 1} de {ej.Total}";
+        _progreso.Text = $"Dibujando: {ej.Indice} de {ej.Total} pasos";
     }
 
     /// <summary>Guarda la conversación en curso; las veces siguientes se sobrescribe el mismo fichero.</summary>
