@@ -74,6 +74,31 @@ public class ChatTests
     }
 
     [Fact]
+    public void ElBotonDePararDetieneElDibujoYDejaMandarOtraCosa()
+    {
+        _e.Entrar("Básico");
+        var formas = EnUI(() => System.Windows.Forms.Application.OpenForms.Count);
+        var marca = Chat.Length;
+        var historial = Sesion.Historial.Length;
+        // El segundo paso abre un diálogo y el dibujo se queda ahí, a medias.
+        Decir("Tres líneas.\n```json\n{\"pasos\": [\"LINE 0,0 1,0\", \"RESOLUTOR_CARGAR\", \"LINE 1,0 2,0\", \"LINE 2,0 3,0\"]}\n```");
+        Esperar(() => EnUI(() => System.Windows.Forms.Application.OpenForms.Count) > formas);
+
+        // Mientras dura el trabajo, el botón de enviar es el de parar.
+        var enviar = (Control)typeof(PanelResolutor).GetField("_enviar", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(PanelChat);
+        EnUI(() => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(enviar, new object[] { EventArgs.Empty }));
+        Esperar(() => Desde(marca).Contains("Parado. Puedes mandarme otra cosa cuando quieras.") && !Ocupado);
+        EnUI(() => { System.Windows.Forms.Application.OpenForms[formas].Close(); return 0; });
+        Assert.True(Sesion.EsperarLibre());
+
+        Assert.Equal(2, Comandos.Ejecutor.Indice);
+        Assert.False(Comandos.Ejecutor.QuedanPasos);
+        Assert.DoesNotContain("LINE: 2,0", Sesion.Historial.Substring(historial));
+        Decir("Otra cosa");
+        Esperar(() => Desde(marca).Contains(NombreApp + "\nOtra cosa\n\n"));
+    }
+
+    [Fact]
     public void UnMensajeProGratisSeRevisaSeGuardaYSeVuelveAAbrir()
     {
         var correo = _e.Entrar("Básico");
