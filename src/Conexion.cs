@@ -713,6 +713,12 @@ history.replaceState(null,'',location.pathname);
                     ["borrador"] = respuesta,
                 });
                 _panel.Invocar(() => _panel.Pensando(false));
+                // Un «Parar» durante el repaso (o una conversación nueva) deja el borrador sin dar, como en la llamada principal.
+                if (_parado)
+                {
+                    RecordarSinRespuesta(mensaje, "El alumno detuvo la respuesta antes de que terminara.");
+                    return;
+                }
                 // A failed call or a blank review leaves the draft as the answer.
                 var revisada = rev.ok ? rev.json?["respuesta"]?.ToString() : null;
                 if (!string.IsNullOrWhiteSpace(revisada)) respuesta = revisada;

@@ -99,6 +99,30 @@ public class ChatTests
     }
 
     [Fact]
+    public void PararDuranteElRepasoNoDaNiGuardaNiDibujaElBorrador()
+    {
+        _e.Entrar("Pro");
+        var enHistorial = Conexion.Instancia.HistorialIA.Count;
+        var marca = Chat.Length;
+        var historial = Sesion.Historial.Length;
+        _e.Servidor.EsperaRepaso = TimeSpan.FromSeconds(5);
+        try
+        {
+            Decir("Borrador.\n```json\n{\"pasos\": [\"LINE 0,0 7,0\"]}\n```");
+            Esperar(() => EnUI(() => PanelChat.Controls.OfType<Label>().Any(l => l.Visible && l.Text.StartsWith("revisando"))));
+            var enviar = (Control)typeof(PanelResolutor).GetField("_enviar", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(PanelChat);
+            EnUI(() => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(enviar, new object[] { EventArgs.Empty }));
+            Esperar(() => Desde(marca).Contains("Parado.") && !Ocupado);
+        }
+        finally { _e.Servidor.EsperaRepaso = TimeSpan.Zero; }
+        Assert.True(Sesion.EsperarLibre());
+
+        Assert.DoesNotContain(NombreApp + "\nBorrador.", Desde(marca));
+        Assert.Equal(enHistorial, Conexion.Instancia.HistorialIA.Count);
+        Assert.DoesNotContain("LINE: 7,0", Sesion.Historial.Substring(historial));
+    }
+
+    [Fact]
     public void UnMensajeProGratisSeRevisaSeGuardaYSeVuelveAAbrir()
     {
         var correo = _e.Entrar("Básico");

@@ -86,6 +86,9 @@ namespace Servidor
         // Solo para pruebas, en el mismo proceso: mensajes Pro gratis que le quedan a la cuenta.
         public void PonerProGratis(string correo, int n) { lock (_cerrojo) LaCuenta(correo).ProGratis = n; }
 
+        // Solo para pruebas, en el mismo proceso: lo que tarda el repaso de la doble revisión.
+        public TimeSpan EsperaRepaso { get; set; }
+
         private Cuenta LaCuenta(string correo)
         {
             correo = correo.Trim().ToLowerInvariant();
@@ -227,6 +230,7 @@ namespace Servidor
             var auth = req.Headers["Authorization"] ?? "";
             var token = auth.StartsWith("Bearer ") ? auth.Substring(7).Trim() : null;
             var accion = e["accion"]?.ToString();
+            if (e["fase"]?.ToString() == "revisar") Thread.Sleep(EsperaRepaso);
             lock (_cerrojo)
             {
                 if (token == null || !_accesos.TryGetValue(token, out var a) || a.caduca <= DateTime.UtcNow)
