@@ -68,6 +68,11 @@ internal class Grabadora
     private MemoryStream? _audio;
     private Thread? _hilo;
     /// <summary>
+    /// Slot the device fills next. Buffers go back to the device in the order they are collected,
+    /// so they fill in turn from here, wrapping round after the last slot.
+    /// </summary>
+    private int _siguiente;
+    /// <summary>
     /// Volatile because the recording thread reads it in its loop while the UI thread clears it to
     /// stop.
     /// </summary>
@@ -124,6 +129,7 @@ internal class Grabadora
         _audio = new MemoryStream();
         _hdrs = new IntPtr[Buffers];
         _datos = new IntPtr[Buffers];
+        _siguiente = 0;
         for (int i = 0; i < Buffers; i++)
         {
             _datos[i] = Marshal.AllocHGlobal(TamBuffer);
@@ -138,6 +144,7 @@ internal class Grabadora
         if (waveInStart(_h) != 0)
         {
             UltimoError = "No se ha podido empezar a grabar.";
+            waveInReset(_h);   // devuelve los buffers encolados para poder soltarlos
             Liberar();
             return false;
         }
@@ -170,11 +177,15 @@ internal class Grabadora
         // polling thread has been joined.
         lock (this)
         {
-            for (int i = 0; i < Buffers; i++)
+            // Slots are visited in fill order, from the one the device fills next, so the audio
+            // keeps its order when several buffers complete across the wrap-around.
+            for (int k = 0, desde = _siguiente; k < Buffers; k++)
             {
+                int i = (desde + k) % Buffers;
                 var hdr = Marshal.PtrToStructure<WaveHdr>(_hdrs[i]);
                 // Skips buffers the device has not finished filling.
                 if ((hdr.dwFlags & WHDR_DONE) == 0) continue;
+                _siguiente = (i + 1) % Buffers;
 
                 if (hdr.dwBytesRecorded > 0)
                 {
@@ -211,14 +222,14 @@ internal class Grabadora
 
                 // A buffer goes back to the device only while recording continues. The final pass
                 // in Parar leaves buffers out so that they can be freed.
-                if (reencolar && _activo)
+                if (reencolar)
                 {
-                    // Clears the done flag and the byte count before re-adding the buffer, so the
-                    // next poll does not copy the same data twice.
+                    // Clears the done flag and the byte count, even when the buffer is not re-added,
+                    // so neither the next poll nor the final pass copies the same data twice.
                     hdr.dwFlags &= ~WHDR_DONE;
                     hdr.dwBytesRecorded = 0;
                     Marshal.StructureToPtr(hdr, _hdrs[i], false);
-                    waveInAddBuffer(_h, _hdrs[i], _tamHdr);
+                    if (_activo) waveInAddBuffer(_h, _hdrs[i], _tamHdr);
                 }
             }
         }

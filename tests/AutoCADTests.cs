@@ -123,6 +123,39 @@ public class AutoCADTests
         Assert.Contains("Windows no detecta ningún micrófono conectado.", Desde(marca));
     }
 
+    [Fact]
+    public void LaGrabadoraGuardaElSonidoEnOrdenYSinRepetirAunqueSeParenMientrasRecoge()
+    {
+        // Cada muestra vale más que la anterior: un trozo repetido o cambiado de sitio se nota.
+        var rampa = new byte[60000];
+        for (int n = 0; n < rampa.Length / 2; n++) BitConverter.GetBytes((short)(n + 1)).CopyTo(rampa, 2 * n);
+        var wav = Path.Combine(Raiz, "rampa.wav");
+        File.WriteAllBytes(wav, ChatTests.Wav(rampa));
+        Environment.SetEnvironmentVariable("RESOLUTOR_MICROFONO", wav);
+        try
+        {
+            var g = new Grabadora();
+            Assert.True(g.Empezar());
+            Thread.Sleep(110);
+            string? ruta = null;
+            Thread parar;
+            // Con el hilo que recoge en espera se llenan todos los buffers, dando la vuelta; «Parar» llega mientras recoge.
+            lock (g)
+            {
+                Thread.Sleep(500);
+                parar = new Thread(() => ruta = g.Parar());
+                parar.Start();
+                Thread.Sleep(100);
+            }
+            parar.Join();
+            var datos = File.ReadAllBytes(ruta!).Skip(44).ToArray();
+            Assert.True(datos.Length >= 16 * 640, datos.Length.ToString());
+            for (int i = 2; i < datos.Length; i += 2)
+                Assert.True(BitConverter.ToInt16(datos, i) > BitConverter.ToInt16(datos, i - 2), "muestra " + i / 2);
+        }
+        finally { Environment.SetEnvironmentVariable("RESOLUTOR_MICROFONO", null); }
+    }
+
     static void Orden(string orden)
     {
         Sesion.Enviar(orden);
