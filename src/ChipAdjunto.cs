@@ -19,6 +19,7 @@ internal class ChipAdjunto : Control
     public event EventHandler? Quitar;
 
     private readonly Image? _miniatura;
+    private readonly ToolTip _ayuda = new();
     private bool _sobreX;
 
     /// <summary>
@@ -61,7 +62,7 @@ internal class ChipAdjunto : Control
         int ancho = Math.Min(AnchoMax, 6 + 22 + 8 + texto + 14 + 18 + 6);
         Size = new Size(ancho, 30);
 
-        new ToolTip().SetToolTip(this, Text);
+        _ayuda.SetToolTip(this, Text);
     }
 
     /// <summary>
@@ -151,8 +152,8 @@ internal class ChipAdjunto : Control
 
     protected override void Dispose(bool disposing)
     {
-        // Only the thumbnail that this chip created is disposed here.
-        if (disposing) _miniatura?.Dispose();
+        // Only the thumbnail and the tooltip that this chip created are disposed here.
+        if (disposing) { _miniatura?.Dispose(); _ayuda.Dispose(); }
         base.Dispose(disposing);
     }
 }

@@ -37,6 +37,7 @@ internal class OndaVoz : Control
     public void Limpiar()
     {
         _barras.Clear();
+        _suave = 0;
         Invalidate();
     }
 
