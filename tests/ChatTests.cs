@@ -84,9 +84,7 @@ public class ChatTests
         Decir("Tres líneas.\n```json\n{\"pasos\": [\"LINE 0,0 1,0\", \"RESOLUTOR_CARGAR\", \"LINE 1,0 2,0\", \"LINE 2,0 3,0\"]}\n```");
         Esperar(() => EnUI(() => System.Windows.Forms.Application.OpenForms.Count) > formas);
 
-        // Mientras dura el trabajo, el botón de enviar es el de parar.
-        var enviar = (Control)typeof(PanelResolutor).GetField("_enviar", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(PanelChat);
-        EnUI(() => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(enviar, new object[] { EventArgs.Empty }));
+        PulsarParar();
         Esperar(() => Desde(marca).Contains("Parado. Puedes mandarme otra cosa cuando quieras.") && !Ocupado);
         EnUI(() => { System.Windows.Forms.Application.OpenForms[formas].Close(); return 0; });
         Assert.True(Sesion.EsperarLibre());
@@ -110,8 +108,7 @@ public class ChatTests
         {
             Decir("Borrador.\n```json\n{\"pasos\": [\"LINE 0,0 7,0\"]}\n```");
             Esperar(() => EnUI(() => PanelChat.Controls.OfType<Label>().Any(l => l.Visible && l.Text.StartsWith("revisando"))));
-            var enviar = (Control)typeof(PanelResolutor).GetField("_enviar", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(PanelChat);
-            EnUI(() => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(enviar, new object[] { EventArgs.Empty }));
+            PulsarParar();
             Esperar(() => Desde(marca).Contains("Parado.") && !Ocupado);
         }
         finally { _e.Servidor.EsperaRepaso = TimeSpan.Zero; }
@@ -200,6 +197,13 @@ public class ChatTests
         Assert.Contains("He entendido: «go forward ten meters»", dicho);
         Assert.Contains("No puedo leer viejo.doc. Es el formato antiguo de Office", dicho);
         Assert.Contains("Recibido: 1 imagen, documento «datos.txt».", dicho);
+    }
+
+    /// <summary>Mientras dura el trabajo, el botón de enviar es el de parar: lo pulsa como el alumno.</summary>
+    static void PulsarParar()
+    {
+        var enviar = (Control)typeof(PanelResolutor).GetField("_enviar", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(PanelChat);
+        EnUI(() => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(enviar, new object[] { EventArgs.Empty }));
     }
 
     internal static byte[] Wav(byte[] pcm)
