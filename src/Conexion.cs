@@ -488,7 +488,7 @@ history.replaceState(null,'',location.pathname);
         // ---- Bucle de solución ----
 
         // ¿Es un mensaje del alumno que lleva el enunciado (una imagen o un documento)?
-        private static bool EsUnMensaje(JsonNode m) =>
+        private static bool LlevaEnunciado(JsonNode m) =>
             m["role"]?.ToString() == "user"
             && m["content"] is JsonArray bloques
             && bloques.Any(b => b?["type"]?.ToString() is "image" or "document");
@@ -636,7 +636,7 @@ history.replaceState(null,'',location.pathname);
             if (desde % 2 == 1) desde++;
             // El ENUNCIADO va siempre: si el último mensaje que lo llevaba quedó fuera de la ventana, se recupera
             // y se manda junto con su respuesta.
-            var conEnunciado = _historial.FindLastIndex(EsUnMensaje);
+            var conEnunciado = _historial.FindLastIndex(LlevaEnunciado);
             // When the latest message carrying an image or document lies before the window, it is
             // put in front, followed by the reply stored after it.
             if (conEnunciado >= 0 && conEnunciado < desde)
@@ -687,15 +687,15 @@ history.replaceState(null,'',location.pathname);
             int apartado = 0, totalApartados = 0;
 
             // Marca de apartado ([[APARTADO n/total: título]]): apartado y total alimentan el avance en el panel.
-            var mEncargo = System.Text.RegularExpressions.Regex.Match(
+            var mApartado = System.Text.RegularExpressions.Regex.Match(
                 respuesta, @"\[\[APARTADO\s*(\d+)\s*/\s*(\d+)\s*:?\s*([^\]]*)\]\]");
             // For example, "[[APARTADO 2/5: Cortes]]" gives part 2 of 5 titled "Cortes". Only the
             // first marker updates the panel.
-            if (mEncargo.Success)
+            if (mApartado.Success)
             {
-                apartado = int.Parse(mEncargo.Groups[1].Value);
-                totalApartados = int.Parse(mEncargo.Groups[2].Value);
-                var titulo = mEncargo.Groups[3].Value.Trim();
+                apartado = int.Parse(mApartado.Groups[1].Value);
+                totalApartados = int.Parse(mApartado.Groups[2].Value);
+                var titulo = mApartado.Groups[3].Value.Trim();
                 _panel.Invocar(() => _panel.Apartado(apartado, totalApartados, titulo));
             }
 
