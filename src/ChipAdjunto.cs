@@ -52,7 +52,7 @@ internal class ChipAdjunto : Control
         }
 
         // Ancho: miniatura + texto (con margen para "00:00" en los audios) + botón de quitar
-        string medida = tipo == TipoAdjunto.Audio ? "Nota de voz 00:00" + " " : Text;
+        string medida = tipo == TipoAdjunto.Audio ? "Nota de voz 00:00 " : Text;
         // Audio chips are sized for a fixed sample label rather than their current text, so every
         // voice note gets the same width.
         int texto = TextRenderer.MeasureText(medida, Font).Width;

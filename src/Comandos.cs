@@ -212,11 +212,10 @@ public class Comandos
     {
         // Mostrar runs first so that Panel exists, which makes the Panel! uses below non-null.
         Mostrar();
-        var dlg = new System.Windows.Forms.OpenFileDialog();
+        // The using declaration disposes the dialog when the method ends.
+        using var dlg = new System.Windows.Forms.OpenFileDialog();
         dlg.Title = "Cargar solución";
         dlg.Filter = "Solución (*.json)|*.json";
-        // The using declaration disposes the dialog when the method ends.
-        using var _dlg = dlg;
         if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
         try
         {

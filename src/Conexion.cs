@@ -623,7 +623,7 @@ history.replaceState(null,'',location.pathname);
             if (texto.Length > 0) contenido.Add(new JsonObject { ["type"] = "text", ["text"] = texto });
             if (contenido.Count == 0) return;                 // solo llegaron avisos: nada que resolver
 
-            var mensaje = (JsonObject)new JsonObject { ["role"] = "user", ["content"] = contenido };
+            var mensaje = new JsonObject { ["role"] = "user", ["content"] = contenido };
 
             // Hasta las 16 líneas más recientes del chat (ocho preguntas y ocho respuestas); si la primera línea
             // no es una pregunta se alinea el corte.
@@ -1072,21 +1072,19 @@ history.replaceState(null,'',location.pathname);
         // Aparte, porque nombra tipos de WPF: un entorno sin WPF solo falla si llega aquí.
         private static System.Drawing.Image AbrirConWic(string ruta)
         {
+            using (var entrada = File.OpenRead(ruta))
             {
-                using (var entrada = File.OpenRead(ruta))
-                {
-                    // Fallback path: the first frame is decoded with the WPF decoder and
-                    // re-encoded as PNG for System.Drawing.
-                    var dec = BitmapDecoder.Create(entrada, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-                    var png = new PngBitmapEncoder();
-                    png.Frames.Add(BitmapFrame.Create(dec.Frames[0]));
-                    // The stream is left open because a System.Drawing image needs its source
-                    // stream for its whole lifetime.
-                    var ms = new MemoryStream();
-                    png.Save(ms);
-                    ms.Position = 0;
-                    return System.Drawing.Image.FromStream(ms);
-                }
+                // Fallback path: the first frame is decoded with the WPF decoder and
+                // re-encoded as PNG for System.Drawing.
+                var dec = BitmapDecoder.Create(entrada, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+                var png = new PngBitmapEncoder();
+                png.Frames.Add(BitmapFrame.Create(dec.Frames[0]));
+                // The stream is left open because a System.Drawing image needs its source
+                // stream for its whole lifetime.
+                var ms = new MemoryStream();
+                png.Save(ms);
+                ms.Position = 0;
+                return System.Drawing.Image.FromStream(ms);
             }
         }
 
@@ -1102,7 +1100,7 @@ history.replaceState(null,'',location.pathname);
                     // EXIF orientations 3, 6 and 8 rotate by 180, 90 and 270 degrees; any other
                     // value leaves the image as it is. Rotating first means the size below uses
                     // the upright dimensions.
-                    var orient = (int)original.GetPropertyItem(0x0112).Value[0];
+                    var orient = original.GetPropertyItem(0x0112).Value[0];
                     var giro = orient switch { 3 => System.Drawing.RotateFlipType.Rotate180FlipNone, 6 => System.Drawing.RotateFlipType.Rotate90FlipNone, 8 => System.Drawing.RotateFlipType.Rotate270FlipNone, _ => System.Drawing.RotateFlipType.RotateNoneFlipNone };
                     original.RotateFlip(giro);
                 }
