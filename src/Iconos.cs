@@ -6,7 +6,7 @@
  */
 namespace Resolutor;
 
-/// <summary>Glifo de icono de Segoe Fluent Icons ó, si falta esa fuente, forma GDI de respaldo.</summary>
+/// <summary>Glifo de icono de Segoe Fluent Icons o, si falta esa fuente, forma GDI de respaldo.</summary>
 internal static class Iconos
 {
     /// <summary>
