@@ -794,7 +794,7 @@ history.replaceState(null,'',location.pathname);
         {
             // Only messages carrying an image or document are kept. The placeholder assistant turn
             // keeps history in user/assistant pairs.
-            if (mensaje["content"] is not JsonArray bloques || !bloques.Any(b => b?["type"]?.ToString() is "image" or "document")) return;
+            if (!LlevaEnunciado(mensaje)) return;
             _historial.Add(mensaje);
             _historial.Add(new JsonObject { ["role"] = "assistant", ["content"] = "(" + motivo + " Ya tengo el enunciado de este mensaje; lo uso con lo que me diga el alumno a continuación.)" });
             _panel.Invocar(() => _panel.GuardarConversacion());
